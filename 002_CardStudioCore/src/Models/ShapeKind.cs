@@ -10,5 +10,7 @@ public enum ShapeKind
     RoundedRectangle,
     Ellipse,
     /// <summary>Pointy-top regular hexagon filling the layer rect.</summary>
-    Hexagon
+    Hexagon,
+    /// <summary>Five-pointed star filling the layer rect.</summary>
+    Star
 }
