@@ -1,6 +1,5 @@
 using CardStudio.Core.Evaluation;
 using CardStudio.Core.Models;
-using CardStudio.Core.Services;
 using CardStudio.Core.Text;
 using SkiaSharp;
 using Svg.Skia;
@@ -180,7 +179,7 @@ public sealed class CardRenderer : IDisposable
         canvas.Save();
         switch (layer.MaskShape)
         {
-            case ImageMaskShape.Ellipse:
+            case ImageMaskShape.Circle:
                 using (var ellipse = CreateShapePath(ShapeKind.Ellipse, bounds, 0))
                 {
                     canvas.ClipPath(ellipse, SKClipOperation.Intersect, true);
@@ -194,7 +193,7 @@ public sealed class CardRenderer : IDisposable
                 break;
             // A rounded-rect mask with a radius of 0 or less falls through to the plain rectangle
             // clip.
-            case ImageMaskShape.RoundedRect when layer.CornerRadius > 0:
+            case ImageMaskShape.RoundedRectangle when layer.CornerRadius > 0:
                 using (var rect = new SKPath())
                 {
                     rect.AddRoundRect(bounds, layer.CornerRadius, layer.CornerRadius);
@@ -376,7 +375,7 @@ public sealed class CardRenderer : IDisposable
         var color = SKColors.White.WithAlpha((byte)(255 * opacity));
         var pipSize = Math.Max(8, layer.PipSize);
 
-        if (layer.LayoutMode == PipLayoutMode.Diagonal)
+        if (layer.LayoutMode == PipLayoutMode.Arc)
         {
             // The arc is rooted at the bottom centre of the bounds. For 200 × 60 bounds the radius
             // is min(200, 120) × 0.42 = 50.4.
@@ -498,7 +497,19 @@ public sealed class CardRenderer : IDisposable
                 }
                 path.Close();
                 break;
-            case ShapeKind.RoundRect:
+            case ShapeKind.Star:
+                for (var i = 0; i < 10; i++)
+                {
+                    // Five outer points from the top, with inner points at 40% of the radii between them.
+                    var angle = Math.PI / 5.0 * i - Math.PI / 2.0;
+                    var scale = i % 2 == 0 ? 1f : 0.4f;
+                    var x = bounds.MidX + (float)(bounds.Width / 2f * scale * Math.Cos(angle));
+                    var y = bounds.MidY + (float)(bounds.Height / 2f * scale * Math.Sin(angle));
+                    if (i == 0) path.MoveTo(x, y); else path.LineTo(x, y);
+                }
+                path.Close();
+                break;
+            case ShapeKind.RoundedRectangle:
                 path.AddRoundRect(bounds, radius, radius);
                 break;
             case ShapeKind.Rectangle:

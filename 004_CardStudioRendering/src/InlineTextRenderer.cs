@@ -105,7 +105,7 @@ public sealed class InlineTextRenderer
             canvas.Save();
             // Text that overflows at the minimum size is cut at the box. This clip is paired with
             // the Restore after the loop.
-            canvas.ClipRect(bounds, SKClipOperation.Intersect, doAntiAlias: false);
+            canvas.ClipRect(bounds, SKClipOperation.Intersect, antialias: false);
 
             for (int i = 0; i < layout.Lines.Count; i++)
             {
