@@ -65,7 +65,7 @@ public sealed class DeckExporter
             // instance is shared between threads.
             using var renderer = new CardRenderer();
             var row = rows[i];
-            using var image = renderer.RenderBitmap(blueprint, row, icons, showBleedPreview: false, transparentBackground: false, watermarkText: watermark);
+            using var image = renderer.RenderBitmap(blueprint, row, icons, includePrintGuides: false, trimToCutSize: false, watermarkText: watermark);
             string safeName = SanitizeFileName(row.GetValue("Name", $"Card_{i + 1}"));
             string front = Path.Combine(options.OutputDirectory, $"{i + 1:D3}_{safeName}_front.png");
             SavePng(image, front);
@@ -73,7 +73,7 @@ public sealed class DeckExporter
             if (hasBacks)
             {
                 var backBlueprint = ResolveBackBlueprint(project, row, options.BackBlueprint ?? blueprint);
-                using var backImage = renderer.RenderBitmap(backBlueprint, row, icons, showBleedPreview: false, transparentBackground: false, watermarkText: watermark);
+                using var backImage = renderer.RenderBitmap(backBlueprint, row, icons, includePrintGuides: false, trimToCutSize: false, watermarkText: watermark);
                 string back = Path.Combine(options.OutputDirectory, $"{i + 1:D3}_{safeName}_back.png");
                 SavePng(backImage, back);
                 files.Add(back);
@@ -96,12 +96,12 @@ public sealed class DeckExporter
         Parallel.For(0, rows.Count, new ParallelOptions { CancellationToken = ct }, i =>
         {
             using var renderer = new CardRenderer();
-            using var image = renderer.RenderBitmap(blueprint, rows[i], icons, showBleedPreview: false, transparentBackground: true, watermarkText: watermark);
+            using var image = renderer.RenderBitmap(blueprint, rows[i], icons, includePrintGuides: false, trimToCutSize: true, watermarkText: watermark);
             frontPngs[i] = EncodePngBytes(image);
             if (backPngs is not null)
             {
                 var backBlueprint = ResolveBackBlueprint(project, rows[i], options.BackBlueprint ?? blueprint);
-                using var backImage = renderer.RenderBitmap(backBlueprint, rows[i], icons, showBleedPreview: false, transparentBackground: true, watermarkText: watermark);
+                using var backImage = renderer.RenderBitmap(backBlueprint, rows[i], icons, includePrintGuides: false, trimToCutSize: true, watermarkText: watermark);
                 backPngs[i] = EncodePngBytes(backImage);
             }
             int done = Interlocked.Increment(ref completed);
@@ -186,7 +186,7 @@ public sealed class DeckExporter
         string backPath = Path.Combine(options.OutputDirectory, "TTS_DeckBack.png");
         using (var renderer = new CardRenderer())
         using (var backBmp = options.BackBlueprint is not null
-            ? renderer.RenderBitmap(options.BackBlueprint, null, icons, showBleedPreview: false, transparentBackground: true, watermarkText: watermark)
+            ? renderer.RenderBitmap(options.BackBlueprint, null, icons, includePrintGuides: false, trimToCutSize: true, watermarkText: watermark)
             : CreatePlainCardBack(blueprint))
         {
             SavePng(backBmp, backPath);
@@ -208,7 +208,7 @@ public sealed class DeckExporter
             for (int i = 0; i < slice.Count; i++)
             {
                 ct.ThrowIfCancellationRequested();
-                using var img = renderer.RenderBitmap(blueprint, slice[i], icons, showBleedPreview: false, transparentBackground: true, watermarkText: watermark);
+                using var img = renderer.RenderBitmap(blueprint, slice[i], icons, includePrintGuides: false, trimToCutSize: true, watermarkText: watermark);
                 int col = i % 10;
                 int row = i / 10;
                 var dest = new SKRect(col * cellW, row * cellH, (col + 1) * cellW, (row + 1) * cellH);
@@ -279,7 +279,7 @@ public sealed class DeckExporter
         {
             using var renderer = new CardRenderer();
             var row = rows[i];
-            using var image = renderer.RenderBitmap(blueprint, row, icons, showBleedPreview: false, transparentBackground: true, watermarkText: watermark);
+            using var image = renderer.RenderBitmap(blueprint, row, icons, includePrintGuides: false, trimToCutSize: true, watermarkText: watermark);
             string safeName = SanitizeFileName(row.GetValue("Name", $"Card_{i + 1}"));
             string filename = $"{i + 1:D3}_{safeName}.png";
             string path = Path.Combine(options.OutputDirectory, filename);
@@ -320,7 +320,7 @@ public sealed class DeckExporter
             {
                 ct.ThrowIfCancellationRequested();
                 var row = rows[i];
-                using var image = renderer.RenderBitmap(blueprint, row, icons, showBleedPreview: false, transparentBackground: true, watermarkText: watermark);
+                using var image = renderer.RenderBitmap(blueprint, row, icons, includePrintGuides: false, trimToCutSize: true, watermarkText: watermark);
                 using var skImage = SKImage.FromBitmap(image);
                 using var data = skImage.Encode(SKEncodedImageFormat.Webp, 90);
                 string cardFile = $"{i + 1:D3}_{SanitizeFileName(row.GetValue("Name", $"Card_{i + 1}"))}.webp";
