@@ -38,7 +38,7 @@ public static class SampleProjects
                 DataBindings = new(StringComparer.OrdinalIgnoreCase) { ["FillHex"] = "Color" } },
             new DynamicTextLayer { Name = "Title", ZIndex = 2, X = 100, Y = 84, Width = 622, Height = 80,
                 TextTemplate = "{Name}", FontSize = 50, MinFontSize = 26, AutoFit = true, Bold = true,
-                TextColorHex = "#FFFFFF", HorizontalAlign = HorizontalAlign.Center, VerticalAlign = VerticalAlign.Center },
+                TextColorHex = "#FFFFFF", HorizontalAlign = HorizontalAlign.Center, VerticalAlign = VerticalAlign.Middle },
             new ImageLayer { Name = "Picture", ZIndex = 3, X = 72, Y = 196, Width = 678, Height = 430,
                 MaskShape = ImageMaskShape.RoundedRectangle, CornerRadius = 22, SourceTemplate = "{art_path}" },
             new DynamicTextLayer { Name = "Type", ZIndex = 4, X = 72, Y = 642, Width = 678, Height = 50,
@@ -46,7 +46,7 @@ public static class SampleProjects
                 HorizontalAlign = HorizontalAlign.Center },
             new DynamicTextLayer { Name = "Text", ZIndex = 5, X = 96, Y = 704, Width = 630, Height = 330,
                 TextTemplate = "{Text}", FontSize = 40, MinFontSize = 20, AutoFit = true,
-                TextColorHex = "#1E293B", HorizontalAlign = HorizontalAlign.Center, VerticalAlign = VerticalAlign.Center },
+                TextColorHex = "#1E293B", HorizontalAlign = HorizontalAlign.Center, VerticalAlign = VerticalAlign.Middle },
         });
 
         // Each row carries its own Color so the title band can change per card. Copies total
@@ -134,7 +134,7 @@ public static class SampleProjects
                 Shape = ShapeKind.Star, FillHex = "#1D4ED8", StrokeHex = "#93C5FD", StrokeWidth = 4 },
             new DynamicTextLayer { Name = "Cost Text", ZIndex = 4, X = 650, Y = 86, Width = 96, Height = 56,
                 TextTemplate = "{Cost}", FontSize = 44, Bold = true,
-                HorizontalAlign = HorizontalAlign.Center, VerticalAlign = VerticalAlign.Center },
+                HorizontalAlign = HorizontalAlign.Center, VerticalAlign = VerticalAlign.Middle },
             new DynamicTextLayer { Name = "Title", ZIndex = 5, X = 80, Y = 78, Width = 540, Height = 60,
                 TextTemplate = "{Name}", FontSize = 42, MinFontSize = 22, Bold = true, TextColorHex = "#F8FAFC",
                 ShadowHex = "#000000", ShadowOffsetX = 2, ShadowOffsetY = 2 },
@@ -167,7 +167,7 @@ public static class SampleProjects
                 FrameSource = "builtin://cyber_hud", TintHex = "#38BDF8" },
             new DynamicTextLayer { Name = "Logo", ZIndex = 1, X = 110, Y = 480, Width = 600, Height = 120,
                 TextTemplate = "CYBERFORGE", FontSize = 64, Bold = true,
-                HorizontalAlign = HorizontalAlign.Center, VerticalAlign = VerticalAlign.Center,
+                HorizontalAlign = HorizontalAlign.Center, VerticalAlign = VerticalAlign.Middle,
                 TextColorHex = "#38BDF8" }
         });
 
@@ -299,7 +299,7 @@ public static class SampleProjects
                 IconTag = "gem", CountTemplate = "{Stars}", PipSize = 44, PipSpacing = 12, TintHex = "#38BDF8" },
             new DynamicTextLayer { Name = "Effect", ZIndex = 3, X = 90, Y = 340, Width = 717, Height = 440,
                 TextTemplate = "{Effect}", FontSize = 38, MinFontSize = 20, AutoFit = true,
-                HorizontalAlign = HorizontalAlign.Center, VerticalAlign = VerticalAlign.Center }
+                HorizontalAlign = HorizontalAlign.Center, VerticalAlign = VerticalAlign.Middle }
         });
 
         // Cost drives the copy count below, so changing a cost to or from "2" changes how many

@@ -621,7 +621,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         CheckTextFit();
         StatusText = cardName > 0
             ? $"Made {cardName} cards from your list. Fill in the other columns below, or paste more rows with Ctrl+V."
-            : $"Started a new deck from the “{SampleProjects.Kinds[templateIndex].Name}” template.";
+            : $"Started a new deck from the “{SampleProjects.Kinds[templateIndex].Title}” template.";
     }
 
     /// <summary>

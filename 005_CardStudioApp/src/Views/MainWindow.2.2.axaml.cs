@@ -1,5 +1,6 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -8,9 +9,13 @@ namespace CardStudio.App.Views;
 
 public partial class MainWindow : Window
 {
+    internal IDataTemplate ProofCardTemplate => new FuncDataTemplate<object>((_, _) => BuildProofCard());
+    internal IDataTemplate FrameNameTemplate => new FuncDataTemplate<object>((_, _) => BuildFrameName());
+    internal IDataTemplate RuleRowTemplate => new FuncDataTemplate<object>((_, _) => BuildRuleRow());
+
     /// <summary>
-    /// Builds the item template for one proof card. Its data context is a card item that exposes
-    /// ProofImage and ProofText.
+    /// Builds the item template for one proof card. Its data context is a DeckProofCard, whose
+    /// Thumbnail, Title and HasProblem it shows.
     /// </summary>
     private Control BuildProofCard()
     {
@@ -28,7 +33,7 @@ public partial class MainWindow : Window
         ToolTip.SetTip(button, "Click to edit this card");
 
         var image = new Image { Width = 190 };
-        image.Bind(Image.SourceProperty, new Binding("ProofImage"));
+        image.Bind(Image.SourceProperty, new Binding("Thumbnail"));
 
         // ClipToBounds is what trims the image to the rounded corners; without it only the shadow
         // would be rounded.
@@ -46,14 +51,37 @@ public partial class MainWindow : Window
         {
             FontSize = 12,
             HorizontalAlignment = HorizontalAlignment.Center,
-            Foreground = this.FindResource("TextMuted") as IBrush,
+            Foreground = this.FindResource("TextMutedBrush") as IBrush,
             MaxWidth = 190,
             TextTrimming = TextTrimming.CharacterEllipsis
         };
-        caption.Bind(TextBlock.TextProperty, new Binding("ProofText"));
+        caption.Bind(TextBlock.TextProperty, new Binding("Title"));
+
+        // The round "!" badge overhangs the thumbnail's corner on cards whose text doesn't fit.
+        var badge = new Border
+        {
+            HorizontalAlignment = HorizontalAlignment.Right,
+            VerticalAlignment = VerticalAlignment.Top,
+            Margin = new Thickness(0, -6, -6, 0),
+            Width = 26,
+            Height = 26,
+            CornerRadius = new CornerRadius(13),
+            Background = new SolidColorBrush(Color.Parse("#F59E0B")),
+            Child = new TextBlock
+            {
+                Text = "!",
+                FontWeight = FontWeight.Bold,
+                Foreground = new SolidColorBrush(Color.Parse("#1B1304")),
+                HorizontalAlignment = HorizontalAlignment.Center,
+                VerticalAlignment = VerticalAlignment.Center
+            }
+        };
+        badge.Bind(Visual.IsVisibleProperty, new Binding("HasProblem"));
+        ToolTip.SetTip(badge, "Some text on this card doesn’t fit");
+        var thumbnail = new Grid { Children = { frame, badge } };
 
         var panel = new StackPanel { Spacing = 8 };
-        panel.Children.Add(frame);
+        panel.Children.Add(thumbnail);
         panel.Children.Add(caption);
         button.Content = panel;
 
@@ -72,7 +100,7 @@ public partial class MainWindow : Window
     {
         var row = new Border
         {
-            Background = this.FindResource("InputBg") as IBrush,
+            Background = this.FindResource("InputBgBrush") as IBrush,
             CornerRadius = new CornerRadius(7),
             Padding = new Thickness(9, 3, 3, 3),
             Margin = new Thickness(0, 0, 0, 5)
@@ -89,7 +117,7 @@ public partial class MainWindow : Window
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(swatch, 0);
-        swatch.Bind(Border.BackgroundProperty, new Binding("EditorPanel.SelectedRule.Color") { Source = this, Converter = Converters.HexBrush });
+        swatch.Bind(Border.BackgroundProperty, new Binding("Apply.TintHex") { Converter = Converters.HexBrush });
         grid.Children.Add(swatch);
 
         var key = new TextBlock
@@ -99,7 +127,7 @@ public partial class MainWindow : Window
             TextTrimming = TextTrimming.CharacterEllipsis
         };
         Grid.SetColumn(key, 1);
-        key.Bind(TextBlock.TextProperty, new Binding("EditorPanel.SelectedRule.Key") { Source = this });
+        key.Bind(TextBlock.TextProperty, new Binding("Name"));
         grid.Children.Add(key);
 
         var remove = new Button

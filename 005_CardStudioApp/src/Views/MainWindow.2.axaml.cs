@@ -38,19 +38,19 @@ public partial class MainWindow : Window
 
     // Export the whole deck to the chosen format into a folder the player picks.
     private async void OnExportPodClick(object? sender, RoutedEventArgs e) =>
-        await PickFolderAndExportAsync(ExportTarget.Pod);
+        await PickFolderAndExportAsync(ExportTarget.PrintOnDemandPngs);
 
     private async void OnExportPdfClick(object? sender, RoutedEventArgs e) =>
-        await PickFolderAndExportAsync(ExportTarget.PrintSheets);
+        await PickFolderAndExportAsync(ExportTarget.PrintAndPlayPdf);
 
     private async void OnExportTtsClick(object? sender, RoutedEventArgs e) =>
         await PickFolderAndExportAsync(ExportTarget.TabletopSimulator);
 
     private async void OnExportFoundryClick(object? sender, RoutedEventArgs e) =>
-        await PickFolderAndExportAsync(ExportTarget.FoundryVttModule);
+        await PickFolderAndExportAsync(ExportTarget.FoundryVttWebpZip);
 
     private async void OnExportEngineClick(object? sender, RoutedEventArgs e) =>
-        await PickFolderAndExportAsync(ExportTarget.EnginePack);
+        await PickFolderAndExportAsync(ExportTarget.GameEngineJsonAndPngs);
 
     // Open a proof row's own artwork. The row hands its card across as the button's tag,
     // so the click needs no lookup back into the deck.

@@ -6,6 +6,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace CardStudio.App.Views;
 
@@ -71,10 +72,10 @@ public partial class MainWindow : Window
         // The flag is a property path on the layer item, which the toggle's IsChecked binds to.
         grid.Children.Add(LayerFlagToggle(2, "Visible", "Show or hide",
             "M1,8 C4,3 12,3 15,8 C12,13 4,13 1,8 Z M8,5.6 A2.4,2.4 0 1 0 8,10.4 A2.4,2.4 0 1 0 8,5.6 Z",
-            "TextStrong", 1.3));
-        grid.Children.Add(LayerFlagToggle(3, "Locked", "Lock so it can’t be moved or deleted",
+            "TextPrimaryBrush", 1.3));
+        grid.Children.Add(LayerFlagToggle(3, "IsLocked", "Lock so it can’t be moved or deleted",
             "M5,7 V5 A3,3 0 0 1 11,5 V7 M3.5,7 H12.5 V14 H3.5 Z",
-            "Accent", 1.4));
+            "AccentBrush", 1.4));
 
         return grid;
     }

@@ -74,3 +74,11 @@ public sealed class UnsavedChangesDialog : Window
         Close();
     }
 }
+
+/// <summary>The answer to the unsaved-changes prompt.</summary>
+public enum UnsavedChoice
+{
+    Save,
+    Discard,
+    Cancel,
+}
