@@ -5,7 +5,7 @@ public static class AppPaths
 {
     public static string DataDirectory { get; } = Path.Combine(OperatingSystem.IsMacOS()
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support")
-            : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CardStudio");
+            : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "CardStudio");
 
     public static string CrashLogPath => Path.Combine(DataDirectory, "crash.log");
 

@@ -30,7 +30,7 @@ public sealed class LicenseValidator
     private static string GetKeyPath() =>
         Path.Combine(OperatingSystem.IsMacOS()
                 ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Library", "Application Support")
-                : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "CardStudio", "license.key");
+                : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "CardStudio", "license.key");
     public bool ValidateOffline(string? licenseKey, out LicensePayload? payload)
     {
         payload = null; var key = licenseKey?.Trim();
