@@ -1,5 +1,9 @@
 using Avalonia;
+using Avalonia.Controls;
 using Avalonia.Headless;
+using Avalonia.Interactivity;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using CardStudio.App.ViewModels;
 using CardStudio.App.Views;
 using CardStudio.Tests.Data;
@@ -22,5 +26,33 @@ public static class TestApp
         var window = new MainWindow { DataContext = vm };
         window.Show();
         return (window, vm);
+    }
+
+    /// <summary>Runs what the UI thread has queued (posted work, dialogs opening, awaited continuations).</summary>
+    public static void Pump() => Dispatcher.UIThread.RunJobs();
+
+    /// <summary>Clicks the button showing <paramref name="text"/> inside <paramref name="root"/>.</summary>
+    public static void Click(Control root, string text)
+    {
+        var button = root.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == text);
+        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        Pump();
+    }
+
+    /// <summary>The one open dialog of type <typeparamref name="T"/> owned by <paramref name="owner"/>.</summary>
+    public static T Dialog<T>(Window owner) where T : Window
+    {
+        Pump();
+        return owner.OwnedWindows.OfType<T>().Single();
+    }
+
+    /// <summary>Waits, pumping the UI thread, until <paramref name="done"/> holds or about five seconds pass.</summary>
+    public static void WaitFor(Func<bool> done)
+    {
+        for (var i = 0; i < 100 && !done(); i++)
+        {
+            Thread.Sleep(50);
+            Pump();
+        }
     }
 }
