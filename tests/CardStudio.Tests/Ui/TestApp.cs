@@ -1,7 +1,8 @@
 using Avalonia;
+using Avalonia.Automation.Provider;
 using Avalonia.Controls;
+using Avalonia.Automation.Peers;
 using Avalonia.Headless;
-using Avalonia.Interactivity;
 using Avalonia.LogicalTree;
 using Avalonia.Threading;
 using CardStudio.App.ViewModels;
@@ -35,7 +36,8 @@ public static class TestApp
     public static void Click(Control root, string text)
     {
         var button = root.GetLogicalDescendants().OfType<Button>().First(b => b.Content as string == text);
-        button.RaiseEvent(new RoutedEventArgs(Button.ClickEvent));
+        // The automation peer clicks as a user does: Click handlers and the bound command both run.
+        ((IInvokeProvider)ControlAutomationPeer.CreatePeerForElement(button)).Invoke();
         Pump();
     }
 
