@@ -1034,7 +1034,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
                 return;
             }
 
-            var outputDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "CardStudio", "GeneratedArt");
+            var outputDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments, Environment.SpecialFolderOption.DoNotVerify), "CardStudio", "GeneratedArt");
             StatusText = "Generating art with your local ComfyUI...";
             var generated = await provider.BatchGenerateAsync(
                 ActiveDataset,
