@@ -103,6 +103,9 @@ public class LayoutJobTests
         Assert.Equal(("{Name}!", 40f, false, HorizontalAlign.Right, "#FF0000", "#000000"), (text.TextTemplate, text.FontSize, text.Bold, text.HorizontalAlign, text.TextColorHex, text.OutlineHex));
         Assert.Equal("Faction", text.DataBindings["TintHex"]);
         Assert.NotEqual(before, Png(vm.PreviewBitmap));
+        // Refilling the column list (new cards) leaves the bound column alone.
+        vm.ApplyPastedCards(vm.ReadPastedCards("Extra")!, false);
+        Assert.Equal("Faction", text.DataBindings["TintHex"]);
 
         var picture = (ImageLayer)vm.ActiveBlueprint.Layers.Single(l => l.Name == "Card Art");
         vm.SelectedLayer = picture;
