@@ -126,6 +126,15 @@ public class CardRendererTests
             Assert.True(CountPixels(builtIn, new SKRectI(36, 500, 90, 520), c => c.Red > 150 && c.Blue < 50) > 100);
             Assert.True(IsBlack(builtIn.GetPixel(411, 561)));
         }
+        // A matching rule's tint wins over the layer's own.
+        frame.Rules.Add(new StyleRule
+        {
+            When = { Clauses = { new ConditionClause { Column = "Rarity", Operator = ConditionOperator.Equals, Value = "Legendary" } } },
+            Apply = { TintHex = "#00FF00" },
+        });
+        using (var ruled = Render(Card(frame), Row(("Rarity", "Legendary"))))
+            Assert.True(CountPixels(ruled, new SKRectI(36, 500, 90, 520), c => c.Green > 200 && c.Red < 50) > 100);
+        frame.Rules.Clear();
 
         var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".png");
         using (var source = new SKBitmap(30, 30))
