@@ -40,20 +40,19 @@ public static class PastedTable
         List<string> targets = hasHeader
             ? [.. rows[0].Select(ColumnFor)]
             : [.. deckColumns];
-        var body = hasHeader ? rows.Skip(1) : rows;
+        var body = (hasHeader ? rows.Skip(1) : rows).ToList();
+        // Without a header a lone cell is the card's Name; that column is settled before any row is
+        // filled, so every row gets a cell for it.
+        List<string> nameTarget = !hasHeader && body.Any(cells => cells.Count == 1) ? [ColumnFor("Name")] : [];
         var mapped = new List<Dictionary<string, string>>();
         foreach (var cells in body)
         {
-            List<string> cellTargets = !hasHeader && cells.Count == 1 ? [ColumnFor("Name")] : targets;
+            var cellTargets = !hasHeader && cells.Count == 1 ? nameTarget : targets;
             var values = columns.ToDictionary(c => c, _ => string.Empty, StringComparer.OrdinalIgnoreCase);
             for (var i = 0; i < cells.Count && i < cellTargets.Count; i++)
                 values[cellTargets[i]] = cells[i];
             mapped.Add(values);
         }
-        // Rows mapped before a late "Name" column was added still get an empty cell for it.
-        foreach (var values in mapped)
-            foreach (var column in columns)
-                values.TryAdd(column, string.Empty);
         return new Mapping(columns, mapped, newColumns);
     }
 }

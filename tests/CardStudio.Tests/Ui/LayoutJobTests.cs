@@ -18,13 +18,7 @@ namespace CardStudio.Tests.Ui;
 public class LayoutJobTests
 {
     /// <summary>The preview as a Skia bitmap, to read its pixels.</summary>
-    internal static SKBitmap Pixels(Avalonia.Media.Imaging.Bitmap? bitmap)
-    {
-        using var stream = new MemoryStream();
-        bitmap!.Save(stream);
-        stream.Position = 0;
-        return SKBitmap.Decode(stream);
-    }
+    internal static SKBitmap Pixels(Avalonia.Media.Imaging.Bitmap? bitmap) => SKBitmap.Decode(Png(bitmap));
 
     internal static byte[] Png(Avalonia.Media.Imaging.Bitmap? bitmap)
     {
