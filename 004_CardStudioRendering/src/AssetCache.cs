@@ -28,7 +28,7 @@ public sealed class AssetCache : IDisposable
 
     /// <summary>
     /// The SVG file at <paramref name="key"/> when it exists, else one built from the fallback's SVG
-    /// text; null when neither gives one (a PNG frame, say).
+    /// text; null when neither gives one (a PNG frame, or a file that is not readable SVG).
     /// </summary>
     public SKSvg? GetOrLoadSvg(string key, Func<string?>? fallbackSvgText)
     {
@@ -37,7 +37,11 @@ public sealed class AssetCache : IDisposable
             if (_svgs.TryGetValue(key, out var cached)) return cached;
             SKSvg? svg = null;
             if (key.EndsWith(".svg", StringComparison.OrdinalIgnoreCase) && File.Exists(key))
-                svg = SKSvg.CreateFromFile(key);
+            {
+                // A file that is not readable SVG gives no picture, as an unreadable bitmap does.
+                try { svg = SKSvg.CreateFromFile(key); }
+                catch (System.Xml.XmlException) { }
+            }
             else if (fallbackSvgText?.Invoke() is { } text)
                 svg = SKSvg.CreateFromSvg(text);
             if (svg is not null) _svgs[key] = svg;

@@ -121,7 +121,7 @@ public sealed class CardRenderer : IDisposable
                     break;
                 case DynamicTextLayer dynamicText:
                     var tokens = InlineTextParser.Parse(dynamicText.TextTemplate, row);
-                    var textColor = AssetCache.ParseColor(overrides.TextColorHex ?? dynamicText.TextColorHex, SKColors.White);
+                    var textColor = AssetCache.ParseColor(overrides.TextColorHex ?? overrides.TintHex ?? dynamicText.TextColorHex, SKColors.White);
                     var fontSize = overrides.FontSize ?? dynamicText.FontSize;
                     _textRenderer.Render(canvas, dynamicText, bounds, tokens, iconRegistry, textColor, fontSize, opacity);
                     break;

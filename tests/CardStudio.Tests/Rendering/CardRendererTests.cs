@@ -101,6 +101,29 @@ public class CardRendererTests
 
         Assert.True(CountPixels(bitmap, new SKRectI(50, 50, 750, 250), c => c.Red > 200) > 200);
         Assert.True(CountPixels(bitmap, new SKRectI(50, 400, 750, 600), c => c.Blue > 200 && c.Red < 50) > 1000);
+
+        // The text colour follows a colour column and a matching rule's tint.
+        static bool Magenta(SKColor c) => c.Red > 200 && c.Blue > 200 && c.Green < 50;
+        text.DataBindings["TintHex"] = "Color";
+        using (var bound = Render(Card(text), Row(("Name", "Plasma"), ("Color", "#FF00FF"))))
+            Assert.True(CountPixels(bound, new SKRectI(50, 50, 750, 250), Magenta) > 200);
+        text.DataBindings.Clear();
+        text.Rules.Add(new StyleRule
+        {
+            When = { Clauses = { new ConditionClause { Column = "Rarity", Operator = ConditionOperator.Equals, Value = "Legendary" } } },
+            Apply = { TintHex = "#FF00FF" },
+        });
+        using (var ruled = Render(Card(text), Row(("Name", "Plasma"), ("Rarity", "Legendary"))))
+            Assert.True(CountPixels(ruled, new SKRectI(50, 50, 750, 250), Magenta) > 200);
+
+        // An icon file that is not readable SVG falls back to the built-in icon.
+        var garbage = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".svg");
+        File.WriteAllText(garbage, "hello");
+        using var renderer = new CardRenderer();
+        var icons = new Dictionary<string, IconAsset>(StringComparer.OrdinalIgnoreCase) { ["shield"] = new() { Tag = "shield", FilePath = garbage } };
+        using var fallback = renderer.RenderBitmap(Card(icon), Row(), icons, trimToCutSize: false, watermarkText: null);
+        Assert.True(CountPixels(fallback, new SKRectI(50, 400, 750, 600), c => c.Blue > 200 && c.Red < 50) > 1000);
+        File.Delete(garbage);
     }
 
     [Fact]
