@@ -1,3 +1,4 @@
+using System.Data;
 using System.Globalization;
 using CardStudio.Core.Deck;
 using CardStudio.Core.Models;
@@ -31,8 +32,10 @@ public static class SpreadsheetImporter
         }
         if (columns.Count == 0)
         {
+            // A sheet with a header row only: MiniExcel reads no columns from it, so its first row's cells are the names.
             stream.Position = 0;
-            columns.AddRange(stream.GetColumns(useHeaderRow: true, excelType: type) ?? []);
+            if (stream.Query(useHeaderRow: false, excelType: type).FirstOrDefault() is IDictionary<string, object?> header)
+                columns.AddRange(header.Values.Select(v => Convert.ToString(v, CultureInfo.InvariantCulture) ?? string.Empty));
         }
         return (columns, rows);
     }
@@ -41,7 +44,10 @@ public static class SpreadsheetImporter
     public static void SaveCsv(string path, Dataset dataset)
     {
         var columns = DeckRules.AllColumns(dataset);
-        var rows = dataset.Rows.Select(r => columns.ToDictionary(c => c, c => (object)r.GetValue(c)));
-        MiniExcel.SaveAs(path, rows, excelType: ExcelType.CSV, overwriteFile: true);
+        // A table, not one dictionary a row, so that a dataset without rows still writes its header.
+        var table = new DataTable();
+        foreach (var column in columns) table.Columns.Add(column);
+        foreach (var row in dataset.Rows) table.Rows.Add(columns.Select(c => (object)row.GetValue(c)).ToArray());
+        MiniExcel.SaveAs(path, table, excelType: ExcelType.CSV, overwriteFile: true);
     }
 }

@@ -27,6 +27,11 @@ public class SpreadsheetImporterTests
         Assert.Equal("Bolt, Greater", rows[0].GetValue("name"));
         Assert.Equal("Say \"hi\"\nthen draw", rows[0].GetValue("Effect"));
         Assert.Equal(1, rows[1].RowIndex);
+
+        File.WriteAllText(path, "id,Name,Cost\n");
+        (columns, rows) = SpreadsheetImporter.LoadFile(path);
+        Assert.Equal(["id", "Name", "Cost"], columns);
+        Assert.Empty(rows);
     }
 
     [Fact]
@@ -59,6 +64,10 @@ public class SpreadsheetImporterTests
         Assert.Equal(["A, \"B\"", "C"], rows.Select(r => r.GetValue("Name")));
         Assert.Equal("line1\nline2", rows[0].GetValue("Effect"));
         Assert.Equal("", rows[1].GetValue("Copies", "missing"));
+
+        // Without rows the header is still written, and reads back as the columns.
+        SpreadsheetImporter.SaveCsv(path, new Dataset { Columns = ["id", "Name", "Cost"] });
+        Assert.Equal(["id", "Name", "Cost"], SpreadsheetImporter.LoadFile(path).Columns);
 
         File.WriteAllText(temp.File("deck.txt"), "Name\nA");
         Assert.Throws<NotSupportedException>(() => SpreadsheetImporter.LoadFile(temp.File("deck.txt")));
