@@ -127,8 +127,10 @@ public partial class MainWindowViewModel
 
         PushUndoSnapshot();
         ApplyInspectorToLayer(SelectedLayer);
+        // Rebuilt so that the Layers list shows a new name.
+        SyncLayersFromBlueprint(SelectedLayer.Id);
         RefreshPreview();
-        StatusText = $"Updated {SelectedLayer.Name}.";
+        StatusText = $"Updated {SelectedLayer?.Name}.";
     }
 
     private void ApplyInspectorToLayer(LayerBase layer)

@@ -52,7 +52,9 @@ public partial class MainWindowViewModel
             return;
         }
 
-        // Capture the state being left before restoring, so it can go onto the opposite stack.
+        // Back to the layout the snapshot was taken from, then capture the state being left before
+        // restoring, so it can go onto the opposite stack.
+        ActiveBlueprint = _undoStack[^1].Blueprint;
         var current = CaptureState();
         var previous = _undoStack[^1];
         _undoStack.RemoveAt(_undoStack.Count - 1);
@@ -73,6 +75,7 @@ public partial class MainWindowViewModel
             return;
         }
 
+        ActiveBlueprint = _redoStack[^1].Blueprint;
         var current = CaptureState();
         var next = _redoStack[^1];
         _redoStack.RemoveAt(_redoStack.Count - 1);
@@ -87,11 +90,12 @@ public partial class MainWindowViewModel
     private sealed record RowSnapshot(string Id, Dictionary<string, string> Values);
 
     // The whole state is serialized rather than held as live references, because a snapshot is
-    // only useful if it still reflects what was there when it was taken.
-    private sealed record UndoState(string LayersJson, string ColumnsJson, string RowsJson, string? LayerId, int RowIndex, string PresetId);
+    // only useful if it still reflects what was there when it was taken; only the layout it belongs
+    // to is kept by reference.
+    private sealed record UndoState(Blueprint Blueprint, string LayersJson, string ColumnsJson, string RowsJson, string? LayerId, int RowIndex, string PresetId);
 
     private UndoState CaptureState()
-        => new(JsonSerializer.Serialize(ActiveBlueprint.Layers, SnapshotJsonOptions),
+        => new(ActiveBlueprint, JsonSerializer.Serialize(ActiveBlueprint.Layers, SnapshotJsonOptions),
                JsonSerializer.Serialize(ActiveDataset.Columns, SnapshotJsonOptions),
                JsonSerializer.Serialize(ActiveDataset.Rows.Select(r => new RowSnapshot(r.Id, r.Values)).ToList(), SnapshotJsonOptions),
                SelectedLayer?.Id,

@@ -129,6 +129,8 @@ public class LayoutJobTests
         // Apply records an undo step of its own, after the one that opened this burst of edits.
         vm.InspectorName = "Code";
         Click(window, "Apply");
+        var layerList = window.GetLogicalDescendants().OfType<ListBox>().Single(l => l.ItemsSource == vm.Layers);
+        Assert.Contains(layerList.ContainerFromItem(qr)!.GetVisualDescendants().OfType<TextBlock>(), t => t.Text == "Code");
         vm.UndoCommand.Execute(null);
         Assert.Equal("Code", vm.ActiveBlueprint.Layers.Single(l => l is BarcodeQrLayer).Name);
         vm.UndoCommand.Execute(null);
@@ -192,6 +194,15 @@ public class LayoutJobTests
         Press(Key.Z, RawInputModifiers.Control | RawInputModifiers.Shift);
         Assert.Equal(747, vm.ActiveBlueprint.BleedWidthPx);
         Assert.Equal(PrintPreset.Bridge300.Id, vm.SelectedPreset.Id);
+
+        // An undo after a layout switch goes back into the layout it was taken from.
+        var front = vm.ActiveBlueprint;
+        var back = vm.Blueprints.Single(b => b.Name == "Hero Backside");
+        vm.ActiveBlueprint = back;
+        Click(window, "Undo");
+        Assert.Same(front, vm.ActiveBlueprint);
+        Assert.Equal((822, 11), (front.BleedWidthPx, vm.Layers.Count));
+        Assert.Equal(["Back Frame", "Logo"], back.Layers.Select(l => l.Name));
     }
 
     [AvaloniaFact]
