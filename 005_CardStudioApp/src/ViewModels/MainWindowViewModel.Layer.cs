@@ -130,7 +130,7 @@ public partial class MainWindowViewModel
         // Rebuilt so that the Layers list shows a new name.
         SyncLayersFromBlueprint(SelectedLayer.Id);
         RefreshPreview();
-        StatusText = $"Updated {SelectedLayer?.Name}.";
+        StatusText = $"Updated {SelectedLayer.Name}.";
     }
 
     private void ApplyInspectorToLayer(LayerBase layer)

@@ -54,9 +54,9 @@ public partial class MainWindowViewModel
 
         // Back to the layout the snapshot was taken from, then capture the state being left before
         // restoring, so it can go onto the opposite stack.
-        ActiveBlueprint = _undoStack[^1].Blueprint;
-        var current = CaptureState();
         var previous = _undoStack[^1];
+        ActiveBlueprint = previous.Blueprint;
+        var current = CaptureState();
         _undoStack.RemoveAt(_undoStack.Count - 1);
         // A snapshot that fails to restore has already been popped, so it is dropped and nothing
         // goes onto Redo.
@@ -75,9 +75,9 @@ public partial class MainWindowViewModel
             return;
         }
 
-        ActiveBlueprint = _redoStack[^1].Blueprint;
-        var current = CaptureState();
         var next = _redoStack[^1];
+        ActiveBlueprint = next.Blueprint;
+        var current = CaptureState();
         _redoStack.RemoveAt(_redoStack.Count - 1);
         if (RestoreState(next))
         {

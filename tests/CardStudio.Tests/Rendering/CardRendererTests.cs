@@ -22,11 +22,18 @@ public class CardRendererTests
         return row;
     }
 
-    private static SKBitmap Render(Blueprint blueprint, DatasetRow? row = null, string? watermark = null, bool trim = false)
+    private static SKBitmap Render(Blueprint blueprint, DatasetRow? row = null, string? watermark = null, bool trim = false, Dictionary<string, IconAsset>? icons = null)
     {
         using var renderer = new CardRenderer();
-        return renderer.RenderBitmap(blueprint, row ?? Row(), NoIcons, trimToCutSize: trim, watermarkText: watermark);
+        return renderer.RenderBitmap(blueprint, row ?? Row(), icons ?? NoIcons, trimToCutSize: trim, watermarkText: watermark);
     }
+
+    /// <summary>A rule that applies <paramref name="apply"/> to cards whose Rarity is Legendary.</summary>
+    private static StyleRule WhenLegendary(LayerOverrides apply) => new()
+    {
+        When = { Clauses = { new ConditionClause { Column = "Rarity", Operator = ConditionOperator.Equals, Value = "Legendary" } } },
+        Apply = apply,
+    };
 
     private static int CountPixels(SKBitmap bitmap, SKRectI area, Func<SKColor, bool> match)
     {
@@ -44,11 +51,7 @@ public class CardRendererTests
     {
         var shape = new ShapeBadgeLayer { X = 100, Y = 100, Width = 200, Height = 200, FillHex = "#FF0000", DataBindings = { ["FillHex"] = "Color", ["Visible"] = "Show" } };
         var star = new ShapeBadgeLayer { X = 400, Y = 100, Width = 200, Height = 200, Shape = ShapeKind.Star, FillHex = "#FFFFFF" };
-        star.Rules.Add(new StyleRule
-        {
-            When = { Clauses = { new ConditionClause { Column = "Rarity", Operator = ConditionOperator.Equals, Value = "Legendary" } } },
-            Apply = { FillHex = "#0000FF" },
-        });
+        star.Rules.Add(WhenLegendary(new LayerOverrides { FillHex = "#0000FF" }));
 
         using (var plain = Render(Card(shape, star)))
         {
@@ -108,20 +111,15 @@ public class CardRendererTests
         using (var bound = Render(Card(text), Row(("Name", "Plasma"), ("Color", "#FF00FF"))))
             Assert.True(CountPixels(bound, new SKRectI(50, 50, 750, 250), Magenta) > 200);
         text.DataBindings.Clear();
-        text.Rules.Add(new StyleRule
-        {
-            When = { Clauses = { new ConditionClause { Column = "Rarity", Operator = ConditionOperator.Equals, Value = "Legendary" } } },
-            Apply = { TintHex = "#FF00FF" },
-        });
+        text.Rules.Add(WhenLegendary(new LayerOverrides { TintHex = "#FF00FF" }));
         using (var ruled = Render(Card(text), Row(("Name", "Plasma"), ("Rarity", "Legendary"))))
             Assert.True(CountPixels(ruled, new SKRectI(50, 50, 750, 250), Magenta) > 200);
 
         // An icon file that is not readable SVG falls back to the built-in icon.
         var garbage = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".svg");
         File.WriteAllText(garbage, "hello");
-        using var renderer = new CardRenderer();
         var icons = new Dictionary<string, IconAsset>(StringComparer.OrdinalIgnoreCase) { ["shield"] = new() { Tag = "shield", FilePath = garbage } };
-        using var fallback = renderer.RenderBitmap(Card(icon), Row(), icons, trimToCutSize: false, watermarkText: null);
+        using var fallback = Render(Card(icon), icons: icons);
         Assert.True(CountPixels(fallback, new SKRectI(50, 400, 750, 600), c => c.Blue > 200 && c.Red < 50) > 1000);
         File.Delete(garbage);
     }
@@ -150,11 +148,7 @@ public class CardRendererTests
             Assert.True(IsBlack(builtIn.GetPixel(411, 561)));
         }
         // A matching rule's tint wins over the layer's own.
-        frame.Rules.Add(new StyleRule
-        {
-            When = { Clauses = { new ConditionClause { Column = "Rarity", Operator = ConditionOperator.Equals, Value = "Legendary" } } },
-            Apply = { TintHex = "#00FF00" },
-        });
+        frame.Rules.Add(WhenLegendary(new LayerOverrides { TintHex = "#00FF00" }));
         using (var ruled = Render(Card(frame), Row(("Rarity", "Legendary"))))
             Assert.True(CountPixels(ruled, new SKRectI(36, 500, 90, 520), c => c.Green > 200 && c.Red < 50) > 100);
         frame.Rules.Clear();
