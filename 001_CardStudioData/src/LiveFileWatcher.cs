@@ -27,7 +27,7 @@ public sealed class LiveFileWatcher : IDisposable
     private FileSystemWatcher? _watcher;
     private Timer? _debounceTimer;
     private string? _targetFilePath;
-    private volatile bool _suppressNext;
+    private int _suppressedWrites;
 
     /// <summary>Begin watching <paramref name="filePath"/>; replaces any prior target.</summary>
     public void Watch(string filePath)
@@ -59,17 +59,18 @@ public sealed class LiveFileWatcher : IDisposable
     // ping-ponging the app against itself when the same process wrote the file.
     public void SuppressSelfWrite(Action writeAction)
     {
-        // The flag is set before the write and cleared 300 ms after writeAction returns or throws.
-        _suppressNext = true;
+        // Each write holds the suppression from before it starts until 300 ms after writeAction
+        // returns or throws, so a second write inside that window keeps its own hold.
+        Interlocked.Increment(ref _suppressedWrites);
         try
         {
             writeAction();
         }
         finally
         {
-            // Hold the suppression flag briefly past the write so the watcher event
+            // Hold the suppression briefly past the write so the watcher event
             // (which may fire async after the write returns) is still ignored.
-            _ = Task.Delay(300).ContinueWith(_ => _suppressNext = false);
+            _ = Task.Delay(300).ContinueWith(_ => Interlocked.Decrement(ref _suppressedWrites));
         }
     }
 
@@ -118,7 +119,7 @@ public sealed class LiveFileWatcher : IDisposable
     private void ScheduleReload()
     {
         // Events raised while suppressed are discarded, not deferred.
-        if (_suppressNext)
+        if (Volatile.Read(ref _suppressedWrites) > 0)
         {
             return;
         }

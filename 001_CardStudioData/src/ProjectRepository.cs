@@ -336,7 +336,7 @@ INSERT OR REPLACE INTO Assets (OriginalPath, FileName, Data) VALUES ($path, $nam
             // writes to.
             foreach (var key in row.Values.Keys.ToList())
             {
-                if (cached.TryGetValue(row.Values[key], out var restoredValue))
+                if (row.Values[key] is { } value && cached.TryGetValue(value, out var restoredValue))
                 {
                     row.Values[key] = restoredValue;
                 }

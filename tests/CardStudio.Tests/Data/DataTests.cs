@@ -121,7 +121,7 @@ public class ProjectRepositoryTests
         byte[] bytes = [0x89, 0x50, 0x4E, 0x47, 1, 2, 3, 4];
         File.WriteAllBytes(picture, bytes);
         var project = new CardProject { Blueprints = [new Blueprint { Layers = { new ImageLayer { SourceTemplate = picture } } }] };
-        project.Datasets.Add(new Dataset { Columns = ["art_path"], Rows = [new DatasetRow { Values = { ["art_path"] = picture } }] });
+        project.Datasets.Add(new Dataset { Columns = ["art_path", "Note"], Rows = [new DatasetRow { Values = { ["art_path"] = picture, ["Note"] = null! } }] });
         var path = temp.File("deck.cardproj");
         new ProjectRepository(temp.File("cache")).Save(path, project);
         File.Delete(picture);
