@@ -336,8 +336,9 @@ public sealed class CardRenderer : IDisposable
     private static void RenderBarcodeLayer(SKCanvas canvas, BarcodeQrLayer layer, SKRect bounds, DatasetRow row, float opacity)
     {
         var value = InlineTextParser.InterpolateVariables(layer.ValueTemplate, row);
-        // An empty interpolated value draws nothing rather than encoding an empty code.
-        if (string.IsNullOrWhiteSpace(value)) return;
+        // An empty interpolated value draws nothing rather than encoding an empty code, and so does
+        // a value with characters beyond ASCII in a Code 128 barcode, which cannot encode them.
+        if (string.IsNullOrWhiteSpace(value) || (!layer.IsQrCode && value.Any(c => c > 127))) return;
 
         var writer = new BarcodeWriter<SKBitmap>
         {

@@ -89,7 +89,8 @@ public sealed class CardRenderer : IDisposable
         var background = AssetCache.ParseColor(blueprint.BackgroundHex, new SKColor(15, 23, 42));
         // The background fills the whole bleed area in bleed coordinates, so it still covers the
         // trimmed bitmap after the shift.
-        canvas.DrawRect(0, 0, blueprint.BleedWidthPx, blueprint.BleedHeightPx, new SKPaint { Color = background });
+        using var backgroundPaint = new SKPaint { Color = background };
+        canvas.DrawRect(0, 0, blueprint.BleedWidthPx, blueprint.BleedHeightPx, backgroundPaint);
 
         // Lower ZIndex is drawn first and ends up underneath. OrderBy is stable, so layers with
         // equal ZIndex keep their list order.
@@ -338,8 +339,9 @@ public sealed class CardRenderer : IDisposable
     private static void RenderBarcodeLayer(SKCanvas canvas, BarcodeQrLayer layer, SKRect bounds, DatasetRow? row, float opacity)
     {
         var value = InlineTextParser.InterpolateVariables(layer.ValueTemplate, row);
-        // An empty interpolated value draws nothing.
-        if (string.IsNullOrWhiteSpace(value)) return;
+        // An empty interpolated value draws nothing, and so does a value with characters beyond
+        // ASCII in a Code 128 barcode, which cannot encode them.
+        if (string.IsNullOrWhiteSpace(value) || (!layer.IsQrCode && value.Any(c => c > 127))) return;
 
         // The encoder bitmap is at least 64 px each way so small layers still encode. The result
         // is then scaled into the bounds, with antialiasing off so module edges stay hard.

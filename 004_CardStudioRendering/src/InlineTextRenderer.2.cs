@@ -32,7 +32,7 @@ public sealed class InlineTextRenderer
 
         // This is the floor for the shrink loop. Without auto-fit it equals the base size, so the
         // loop runs exactly once.
-        float fontSize = layer.AutoFit ? Math.Clamp(layer.MinFontSize, 6f, baseFontSize) : baseFontSize;
+        float fontSize = layer.AutoFit ? Math.Min(Math.Max(layer.MinFontSize, 6f), baseFontSize) : baseFontSize;
 
         List<LineLayout> lines = new();
         SKFont? activeFont = null;
@@ -189,7 +189,7 @@ public sealed class InlineTextRenderer
                 var bitmap = _assets.GetOrLoadBitmap(iconDef.FilePath);
                 if (bitmap != null)
                 {
-                    using var paint = new SKPaint { IsAntialias = true };
+                    using var paint = new SKPaint { IsAntialias = true, Color = SKColors.White.WithAlpha(fallbackTextColor.Alpha) };
                     if (tintColor.HasValue)
                         paint.ColorFilter = SKColorFilter.CreateBlendMode(tintColor.Value, SKBlendMode.SrcIn);
                     canvas.DrawBitmap(bitmap, destRect, paint);
@@ -288,6 +288,7 @@ public sealed class InlineTextRenderer
         {
             if (atom is WordAtom wordAtom && wordAtom.Text == "\n")
             {
+                TrimTrailingSpaces(currentLineAtoms, ref currentLineWidth);
                 lines.Add(new LineLayout(currentLineAtoms, currentLineWidth));
                 currentLineAtoms = new List<LayoutAtom>();
                 currentLineWidth = 0f;

@@ -39,7 +39,7 @@ public sealed class InlineTextRenderer
     private static Layout FindLayout(DynamicTextLayer layer, SKRect bounds, IReadOnlyList<InlineToken> tokens, float baseFontSize, SKTypeface typeface)
     {
         // With AutoFit off the minimum equals the base size, so the loop below runs a single pass.
-        float minSize = layer.AutoFit ? Math.Clamp(layer.MinFontSize, 6f, baseFontSize) : baseFontSize;
+        float minSize = layer.AutoFit ? Math.Min(Math.Max(layer.MinFontSize, 6f), baseFontSize) : baseFontSize;
 
         for (float size = baseFontSize; size >= minSize; size -= 1f)
         {
@@ -177,7 +177,8 @@ public sealed class InlineTextRenderer
                 SKBitmap? bmp = _assets.GetOrLoadBitmap(asset.FilePath);
                 if (bmp != null)
                 {
-                    using var paint = new SKPaint { IsAntialias = true };
+                    // The paint's alpha is the text alpha, so the bitmap fades together with the text.
+                    using var paint = new SKPaint { IsAntialias = true, Color = SKColors.White.WithAlpha(fallbackTextColor.Alpha) };
                     if (tint != null) paint.ColorFilter = SKColorFilter.CreateBlendMode(tint.Value, SKBlendMode.SrcIn);
                     canvas.DrawBitmap(bmp, destRect, paint);
                     return;
@@ -269,6 +270,7 @@ public sealed class InlineTextRenderer
         {
             if (wItem is WordAtom n && n.Text == "\n")
             {
+                TrimTrailingSpaces(currentLine, ref currentWidth);
                 lines.Add(new LineLayout(currentLine, currentWidth));
                 currentLine = new List<LayoutAtom>();
                 currentWidth = 0f;

@@ -122,6 +122,17 @@ public class CardRendererTests
         using var fallback = Render(Card(icon), icons: icons);
         Assert.True(CountPixels(fallback, new SKRectI(50, 400, 750, 600), c => c.Blue > 200 && c.Red < 50) > 1000);
         File.Delete(garbage);
+
+        // A PNG icon fades with the layer's opacity, as SVG and built-in icons do.
+        var png = Path.ChangeExtension(garbage, ".png");
+        using (var blue = new SKBitmap(16, 16)) { blue.Erase(SKColors.Blue); File.WriteAllBytes(png, blue.Encode(SKEncodedImageFormat.Png, 100).ToArray()); }
+        icons["shield"] = new() { Tag = "shield", FilePath = png };
+        icon.TextTemplate = "[shield]";
+        icon.Opacity = 0.5f;
+        using var faded = Render(Card(icon), icons: icons);
+        Assert.True(CountPixels(faded, new SKRectI(50, 400, 750, 600), c => c.Blue > 100 && c.Blue < 160) > 1000);
+        Assert.Equal(0, CountPixels(faded, new SKRectI(50, 400, 750, 600), c => c.Blue > 200));
+        File.Delete(png);
     }
 
     [Fact]
@@ -187,5 +198,11 @@ public class CardRendererTests
         var problem = Assert.Single(problems);
         Assert.Equal("Effect", problem.LayerName);
         Assert.True(problem.Overflows);
+
+        // An auto-fit text smaller than the 6 px floor is drawn and measured at its own size.
+        var tiny = new DynamicTextLayer { Name = "Fine print", X = 50, Y = 50, Width = 700, Height = 100, TextTemplate = "{Name}", FontSize = 5 };
+        using var small = Render(Card(tiny), Row(("Name", "Bolt")));
+        Assert.True(CountPixels(small, new SKRectI(50, 50, 750, 150), c => !IsBlack(c)) > 0);
+        Assert.Empty(renderer.FindTextProblems(Card(tiny), Row(("Name", "Bolt")), NoIcons));
     }
 }
