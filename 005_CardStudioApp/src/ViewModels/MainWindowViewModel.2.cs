@@ -340,6 +340,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
     /// snapshot. RowIndex is -1 when no card is selected.
     /// </summary>
     private UndoState CaptureState() => new(
+        ActiveBlueprint,
         JsonSerializer.Serialize(ActiveBlueprint.Layers, SnapshotJsonOptions),
         JsonSerializer.Serialize(ActiveDataset.Columns, SnapshotJsonOptions),
         JsonSerializer.Serialize(ActiveDataset.Rows.Select(r => new RowSnapshot(r.Id, r.Values)).ToList(), SnapshotJsonOptions),
@@ -391,8 +392,11 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
     private void Undo()
     {
         if (_undoStack.Count == 0 || ActiveBlueprint is null) return;
-        // The current state is captured before restoring, so Redo can return to it. Redo mirrors
-        // this onto the undo stack.
+        // Back to the layout the snapshot was taken from; the current state is then captured
+        // before restoring, so Redo can return to it. Redo mirrors this onto the undo stack.
+        ActiveBlueprint = _undoStack[^1].Blueprint;
+        // The next inspector edit or nudge starts its own undo step.
+        _lastInspectorUndoLayer = null;
         var current = CaptureState();
         var state = _undoStack[^1];
         _undoStack.RemoveAt(_undoStack.Count - 1);
@@ -403,6 +407,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
     private void Redo()
     {
         if (_redoStack.Count == 0 || ActiveBlueprint is null) return;
+        ActiveBlueprint = _redoStack[^1].Blueprint;
+        _lastInspectorUndoLayer = null;
         var current = CaptureState();
         var state = _redoStack[^1];
         _redoStack.RemoveAt(_redoStack.Count - 1);
@@ -760,6 +766,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         var columns = ActiveDataset.Columns.Count > 0 ? ActiveDataset.Columns
             : ActiveDataset.Rows.FirstOrDefault()?.Values.Keys.ToList() ?? ["Name"];
         var n = ActiveDataset.Rows.Count + 1;
+        // After a deletion a card can still hold that number's id, so the next free one is taken.
+        while (ActiveDataset.Rows.Any(r => r.GetValue("id") == "CARD-" + n.ToString("D3"))) n++;
         var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var column in columns)
             values[column] = column.ToLowerInvariant() switch { "id" => "CARD-" + n.ToString("D3"), "name" => "New Card " + n, _ => string.Empty };
@@ -774,9 +782,12 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         PushUndoSnapshot();
         var values = new Dictionary<string, string>(SelectedRow.Model.Values, StringComparer.OrdinalIgnoreCase);
         if (values.TryGetValue("Name", out var original)) values["Name"] = original + " copy";
-        // Numbered from the count, not the source id. With 12 rows the copy gets "CARD-013". The
-        // key check ignores case because of the dictionary comparer.
-        if (values.ContainsKey("id")) values["id"] = "CARD-" + (ActiveDataset.Rows.Count + 1).ToString("D3");
+        // Numbered from the count, not the source id. With 12 rows the copy gets "CARD-013", or the
+        // next free number when a card already holds that id. The key check ignores case because
+        // of the dictionary comparer.
+        var n = ActiveDataset.Rows.Count + 1;
+        while (ActiveDataset.Rows.Any(r => r.GetValue("id") == "CARD-" + n.ToString("D3"))) n++;
+        if (values.ContainsKey("id")) values["id"] = "CARD-" + n.ToString("D3");
         InsertRow(Rows.IndexOf(SelectedRow) + 1, values);
         // original is null when the row has no Name column.
         StatusText = "Duplicated " + (original ?? "the card") + ".";
@@ -1076,8 +1087,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
     /// <summary>One row’s worth of data, frozen for the undo stack.</summary>
     private sealed record RowSnapshot(string Id, Dictionary<string, string> Values);
 
-    /// <summary>A serialized copy of the mutable project model + which layer was selected.</summary>
-    private sealed record UndoState(string LayersJson, string ColumnsJson, string RowsJson, string? LayerId, int RowIndex);
+    /// <summary>A serialized copy of the mutable project model + which layer was selected, and the layout it was taken from.</summary>
+    private sealed record UndoState(Blueprint Blueprint, string LayersJson, string ColumnsJson, string RowsJson, string? LayerId, int RowIndex);
 
     /// <summary>IProgress implementation that marshals progress callbacks to the UI thread.</summary>
     private sealed class UiProgress(Action<double> report) : IProgress<double>

@@ -332,14 +332,16 @@ public partial class MainWindowViewModel
         }
         // A fresh Id, because selection and the undo-grouping state find layers by Id.
         copy.Id = Guid.NewGuid().ToString("N");
-        copy.Name = $"{SelectedLayer.Name} copy";
+        // The source's name is kept because the sync below selects the copy.
+        var sourceName = SelectedLayer.Name;
+        copy.Name = $"{sourceName} copy";
         copy.X += 24;
         copy.Y += 24;
         copy.IsLocked = false;
         // Layers is bottom-to-top, so index + 1 puts the copy directly above its source.
         ActiveBlueprint.Layers.Insert(ActiveBlueprint.Layers.IndexOf(SelectedLayer) + 1, copy);
         ReindexAndSyncLayers(copy);
-        StatusText = $"Duplicated {SelectedLayer.Name}.";
+        StatusText = $"Duplicated {sourceName}.";
     }
 
     [RelayCommand]

@@ -56,6 +56,8 @@ public partial class MainWindowViewModel
         // restoring, so it can go onto the opposite stack.
         var previous = _undoStack[^1];
         ActiveBlueprint = previous.Blueprint;
+        // The next Inspector edit or nudge starts its own undo step.
+        _lastInspectorUndoLayer = null;
         var current = CaptureState();
         _undoStack.RemoveAt(_undoStack.Count - 1);
         // A snapshot that fails to restore has already been popped, so it is dropped and nothing
@@ -77,6 +79,7 @@ public partial class MainWindowViewModel
 
         var next = _redoStack[^1];
         ActiveBlueprint = next.Blueprint;
+        _lastInspectorUndoLayer = null;
         var current = CaptureState();
         _redoStack.RemoveAt(_redoStack.Count - 1);
         if (RestoreState(next))

@@ -417,6 +417,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
             : ActiveDataset.Rows.FirstOrDefault()?.Values.Keys.ToList() ?? ["Name"];
         // The 1-based position of the new card. With 4 rows it yields "CARD-005" and "New Card 5".
         var number = ActiveDataset.Rows.Count + 1;
+        // After a deletion a card can still hold that number's id, so the next free one is taken.
+        while (ActiveDataset.Rows.Any(r => r.GetValue("id") == $"CARD-{number:D3}")) number++;
         var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var column in columns)
         {
@@ -452,7 +454,9 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
 
         if (values.ContainsKey("id"))
         {
-            values["id"] = $"CARD-{ActiveDataset.Rows.Count + 1:D3}";
+            var number = ActiveDataset.Rows.Count + 1;
+            while (ActiveDataset.Rows.Any(r => r.GetValue("id") == $"CARD-{number:D3}")) number++;
+            values["id"] = $"CARD-{number:D3}";
         }
 
         // The copy goes right after the original card, not at the end.
