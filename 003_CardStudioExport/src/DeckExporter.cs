@@ -212,7 +212,8 @@ public sealed class DeckExporter
                 int col = i % 10;
                 int row = i / 10;
                 var dest = new SKRect(col * cellW, row * cellH, (col + 1) * cellW, (row + 1) * cellH);
-                canvas.DrawBitmap(img, dest, new SKPaint { IsAntialias = true });
+                using var paint = new SKPaint { IsAntialias = true };
+                canvas.DrawBitmap(img, dest, paint);
                 // Deck IDs encode the sheet number in the hundreds and the cell index below, so
                 // card 5 on sheet 2 is 205. The index stays under 70, so it never reaches the next
                 // hundred.
