@@ -654,14 +654,16 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         var copyJson = JsonSerializer.Serialize(SelectedLayer, SnapshotJsonOptions);
         if (JsonSerializer.Deserialize<LayerBase>(copyJson, SnapshotJsonOptions) is not { } copy) return;
         copy.Id = Guid.NewGuid().ToString("N");
-        copy.Name = SelectedLayer.Name + " copy";
+        // The source's name is kept because the sync below selects the copy.
+        var sourceName = SelectedLayer.Name;
+        copy.Name = sourceName + " copy";
         // Offset by 24 px so the copy is visible rather than hidden exactly over the original.
         copy.X += 24; copy.Y += 24;
         copy.IsLocked = false;
         // The copy goes directly above the original in list order.
         ActiveBlueprint.Layers.Insert(ActiveBlueprint.Layers.IndexOf(SelectedLayer) + 1, copy);
         ReindexAndSyncLayers(copy);
-        StatusText = "Duplicated " + SelectedLayer.Name + ".";
+        StatusText = "Duplicated " + sourceName + ".";
     }
 
     // -------------------------- Direct manipulation --------------------------
