@@ -205,6 +205,7 @@ public sealed class DeckExporter
             // A black fill shows in unused cells and in the leftover pixels around the grid.
             canvas.Clear(SKColors.Black);
             using var renderer = new CardRenderer();
+            using var paint = new SKPaint { IsAntialias = true };
             for (int i = 0; i < slice.Count; i++)
             {
                 ct.ThrowIfCancellationRequested();
@@ -212,7 +213,6 @@ public sealed class DeckExporter
                 int col = i % 10;
                 int row = i / 10;
                 var dest = new SKRect(col * cellW, row * cellH, (col + 1) * cellW, (row + 1) * cellH);
-                using var paint = new SKPaint { IsAntialias = true };
                 canvas.DrawBitmap(img, dest, paint);
                 // Deck IDs encode the sheet number in the hundreds and the cell index below, so
                 // card 5 on sheet 2 is 205. The index stays under 70, so it never reaches the next

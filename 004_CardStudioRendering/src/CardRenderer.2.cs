@@ -338,7 +338,7 @@ public sealed class CardRenderer : IDisposable
         var value = InlineTextParser.InterpolateVariables(layer.ValueTemplate, row);
         // An empty interpolated value draws nothing rather than encoding an empty code, and so does
         // a value with characters beyond ASCII in a Code 128 barcode, which cannot encode them.
-        if (string.IsNullOrWhiteSpace(value) || (!layer.IsQrCode && value.Any(c => c > 127))) return;
+        if (string.IsNullOrWhiteSpace(value) || (!layer.IsQrCode && !System.Text.Ascii.IsValid(value))) return;
 
         var writer = new BarcodeWriter<SKBitmap>
         {

@@ -341,7 +341,7 @@ public sealed class CardRenderer : IDisposable
         var value = InlineTextParser.InterpolateVariables(layer.ValueTemplate, row);
         // An empty interpolated value draws nothing, and so does a value with characters beyond
         // ASCII in a Code 128 barcode, which cannot encode them.
-        if (string.IsNullOrWhiteSpace(value) || (!layer.IsQrCode && value.Any(c => c > 127))) return;
+        if (string.IsNullOrWhiteSpace(value) || (!layer.IsQrCode && !System.Text.Ascii.IsValid(value))) return;
 
         // The encoder bitmap is at least 64 px each way so small layers still encode. The result
         // is then scaled into the bounds, with antialiasing off so module edges stay hard.

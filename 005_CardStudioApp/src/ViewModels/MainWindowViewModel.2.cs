@@ -767,9 +767,7 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         // keys, or just Name.
         var columns = ActiveDataset.Columns.Count > 0 ? ActiveDataset.Columns
             : ActiveDataset.Rows.FirstOrDefault()?.Values.Keys.ToList() ?? ["Name"];
-        var n = ActiveDataset.Rows.Count + 1;
-        // After a deletion a card can still hold that number's id, so the next free one is taken.
-        while (ActiveDataset.Rows.Any(r => r.GetValue("id") == "CARD-" + n.ToString("D3"))) n++;
+        var n = NextFreeCardNumber();
         var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var column in columns)
             values[column] = column.ToLowerInvariant() switch { "id" => "CARD-" + n.ToString("D3"), "name" => "New Card " + n, _ => string.Empty };
@@ -787,12 +785,19 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         // Numbered from the count, not the source id. With 12 rows the copy gets "CARD-013", or the
         // next free number when a card already holds that id. The key check ignores case because
         // of the dictionary comparer.
-        var n = ActiveDataset.Rows.Count + 1;
-        while (ActiveDataset.Rows.Any(r => r.GetValue("id") == "CARD-" + n.ToString("D3"))) n++;
-        if (values.ContainsKey("id")) values["id"] = "CARD-" + n.ToString("D3");
+        if (values.ContainsKey("id")) values["id"] = "CARD-" + NextFreeCardNumber().ToString("D3");
         InsertRow(Rows.IndexOf(SelectedRow) + 1, values);
         // original is null when the row has no Name column.
         StatusText = "Duplicated " + (original ?? "the card") + ".";
+    }
+
+    /// <summary>The count plus one, or the next number after it when a card already holds that
+    /// number's CARD id, as it can after a deletion.</summary>
+    private int NextFreeCardNumber()
+    {
+        var n = ActiveDataset.Rows.Count + 1;
+        while (ActiveDataset.Rows.Any(r => r.GetValue("id") == "CARD-" + n.ToString("D3"))) n++;
+        return n;
     }
 
     [RelayCommand]

@@ -415,10 +415,8 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
         List<string> columns = ActiveDataset.Columns.Count > 0
             ? ActiveDataset.Columns
             : ActiveDataset.Rows.FirstOrDefault()?.Values.Keys.ToList() ?? ["Name"];
-        // The 1-based position of the new card. With 4 rows it yields "CARD-005" and "New Card 5".
-        var number = ActiveDataset.Rows.Count + 1;
-        // After a deletion a card can still hold that number's id, so the next free one is taken.
-        while (ActiveDataset.Rows.Any(r => r.GetValue("id") == $"CARD-{number:D3}")) number++;
+        // With 4 rows it yields "CARD-005" and "New Card 5".
+        var number = NextFreeCardNumber();
         var values = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         foreach (var column in columns)
         {
@@ -454,14 +452,23 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
 
         if (values.ContainsKey("id"))
         {
-            var number = ActiveDataset.Rows.Count + 1;
-            while (ActiveDataset.Rows.Any(r => r.GetValue("id") == $"CARD-{number:D3}")) number++;
-            values["id"] = $"CARD-{number:D3}";
+            values["id"] = $"CARD-{NextFreeCardNumber():D3}";
         }
 
         // The copy goes right after the original card, not at the end.
         InsertRow(Rows.IndexOf(SelectedRow) + 1, values);
         StatusText = $"Duplicated {name ?? "the card"}.";
+    }
+
+    /// <summary>
+    /// The 1-based position of a new card, or the next number after it when a card already holds
+    /// that number's CARD id, as it can after a deletion.
+    /// </summary>
+    private int NextFreeCardNumber()
+    {
+        var number = ActiveDataset.Rows.Count + 1;
+        while (ActiveDataset.Rows.Any(r => r.GetValue("id") == $"CARD-{number:D3}")) number++;
+        return number;
     }
 
     [RelayCommand]

@@ -1,5 +1,6 @@
 using CardStudio.Core.Models;
 using CardStudio.Rendering;
+using CardStudio.Tests.Data;
 using SkiaSharp;
 
 namespace CardStudio.Tests.Rendering;
@@ -116,15 +117,15 @@ public class CardRendererTests
             Assert.True(CountPixels(ruled, new SKRectI(50, 50, 750, 250), Magenta) > 200);
 
         // An icon file that is not readable SVG falls back to the built-in icon.
-        var garbage = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".svg");
+        using var temp = new TempFolder();
+        var garbage = temp.File("garbage.svg");
         File.WriteAllText(garbage, "hello");
         var icons = new Dictionary<string, IconAsset>(StringComparer.OrdinalIgnoreCase) { ["shield"] = new() { Tag = "shield", FilePath = garbage } };
         using var fallback = Render(Card(icon), icons: icons);
         Assert.True(CountPixels(fallback, new SKRectI(50, 400, 750, 600), c => c.Blue > 200 && c.Red < 50) > 1000);
-        File.Delete(garbage);
 
         // A PNG icon fades with the layer's opacity, as SVG and built-in icons do.
-        var png = Path.ChangeExtension(garbage, ".png");
+        var png = temp.File("blue.png");
         using (var blue = new SKBitmap(16, 16)) { blue.Erase(SKColors.Blue); File.WriteAllBytes(png, blue.Encode(SKEncodedImageFormat.Png, 100).ToArray()); }
         icons["shield"] = new() { Tag = "shield", FilePath = png };
         icon.TextTemplate = "[shield]";
@@ -132,7 +133,6 @@ public class CardRendererTests
         using var faded = Render(Card(icon), icons: icons);
         Assert.True(CountPixels(faded, new SKRectI(50, 400, 750, 600), c => c.Blue > 100 && c.Blue < 160) > 1000);
         Assert.Equal(0, CountPixels(faded, new SKRectI(50, 400, 750, 600), c => c.Blue > 200));
-        File.Delete(png);
     }
 
     [Fact]
