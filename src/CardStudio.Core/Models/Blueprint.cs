@@ -15,16 +15,16 @@ public sealed class Blueprint
     /// The defaults copy MpcPoker300 field by field. PresetId and the sizes can drift apart if
     /// edited separately, because nothing here checks them against a preset.
     /// </summary>
-    public string PresetId { get; set; } = CardStudio.Core.Models.PrintPreset.MpcPoker300.Id;
+    public string PresetId { get; set; } = PrintPreset.MpcPoker300.Id;
 
     // Widths and Heights for each slice (sourced from PrintPreset).
-    public int BleedWidthPx { get; set; } = CardStudio.Core.Models.PrintPreset.MpcPoker300.BleedWidthPx;
-    public int BleedHeightPx { get; set; } = CardStudio.Core.Models.PrintPreset.MpcPoker300.BleedHeightPx;
-    public int CutWidthPx { get; set; } = CardStudio.Core.Models.PrintPreset.MpcPoker300.CutWidthPx;
-    public int CutHeightPx { get; set; } = CardStudio.Core.Models.PrintPreset.MpcPoker300.CutHeightPx;
-    public int SafeWidthPx { get; set; } = CardStudio.Core.Models.PrintPreset.MpcPoker300.SafeWidthPx;
-    public int SafeHeightPx { get; set; } = CardStudio.Core.Models.PrintPreset.MpcPoker300.SafeHeightPx;
-    public int Dpi { get; set; } = CardStudio.Core.Models.PrintPreset.MpcPoker300.Dpi;
+    public int BleedWidthPx { get; set; } = PrintPreset.MpcPoker300.BleedWidthPx;
+    public int BleedHeightPx { get; set; } = PrintPreset.MpcPoker300.BleedHeightPx;
+    public int CutWidthPx { get; set; } = PrintPreset.MpcPoker300.CutWidthPx;
+    public int CutHeightPx { get; set; } = PrintPreset.MpcPoker300.CutHeightPx;
+    public int SafeWidthPx { get; set; } = PrintPreset.MpcPoker300.SafeWidthPx;
+    public int SafeHeightPx { get; set; } = PrintPreset.MpcPoker300.SafeHeightPx;
+    public int Dpi { get; set; } = PrintPreset.MpcPoker300.Dpi;
 
     public string BackgroundHex { get; set; } = "#0F172A";
 
@@ -34,7 +34,7 @@ public sealed class Blueprint
     /// Overwrites every dimension and the DPI, including manual edits. Layers are not moved or
     /// rescaled.
     /// </summary>
-    public void ApplyPreset(CardStudio.Core.Models.PrintPreset preset)
+    public void ApplyPreset(PrintPreset preset)
     {
         PresetId = preset.Id;
         BleedWidthPx = preset.BleedWidthPx;
