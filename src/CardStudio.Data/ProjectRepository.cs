@@ -223,7 +223,7 @@ INSERT OR REPLACE INTO Assets (OriginalPath, FileName, Data) VALUES ($path, $nam
     }
 
     /// <summary>
-    /// 64L * 1024 * 1024 = 67,108,864 bytes. Larger files stay referenced by path only.
+    /// 64 MiB. Larger files stay referenced by path only.
     /// </summary>
     private const long MaxEmbeddedAssetBytes = 64L * 1024 * 1024;
 
