@@ -385,7 +385,7 @@ public sealed class CardRenderer : IDisposable
             // Each pip adds 22° of span, up to 140°. Three pips span 66° and sit at −123°, −90°
             // and −57°. A single pip has a step of 0 and sits straight up.
             var arcSpan = Math.Min(140f, count * 22f);
-            var startAngle = (-90f) - arcSpan / 2f; // centered on "up"
+            var startAngle = -90f - arcSpan / 2f; // centered on "up"
             var angleStep = count > 1 ? arcSpan / (count - 1) : 0f;
             var centerX = bounds.MidX;
             var rootY = bounds.Bottom;

@@ -137,8 +137,7 @@ public sealed class InlineTextRenderer
                         // The icon box is the full icon size, but its top sits 85% of that size
                         // above the baseline. With 20 pt text the icon is 22 px, and 3.3 px of it
                         // hangs below the baseline.
-                        float iconSize = icon.Size * 0.85f;
-                        float iconTop = baseline - iconSize;
+                        float iconTop = baseline - icon.Size * 0.85f;
                         // The 1 px inset plus the 3 px extra advance from WrapTokens leaves a 2 px
                         // gap after the icon.
                         var iconRect = new SKRect(x + 1f, iconTop, x + 1f + icon.Size, iconTop + icon.Size);
@@ -161,8 +160,8 @@ public sealed class InlineTextRenderer
     public void DrawIconInRect(SKCanvas canvas, string tag, SKRect destRect, string? tintOverride, IReadOnlyDictionary<string, IconAsset> iconRegistry, SKColor fallbackTextColor)
     {
         iconRegistry.TryGetValue(tag, out IconAsset? asset);
-        string? assemblyTint = tintOverride ?? asset?.DefaultTintHex;
-        SKColor? tint = string.IsNullOrWhiteSpace(assemblyTint) ? null : AssetCache.ParseColor(assemblyTint, fallbackTextColor);
+        string? tintHex = tintOverride ?? asset?.DefaultTintHex;
+        SKColor? tint = string.IsNullOrWhiteSpace(tintHex) ? null : AssetCache.ParseColor(tintHex, fallbackTextColor);
 
         if (asset != null && !string.IsNullOrWhiteSpace(asset.FilePath) && File.Exists(asset.FilePath))
         {
@@ -194,13 +193,13 @@ public sealed class InlineTextRenderer
         }
 
         SKColor fallback = tint ?? new SKColor(245, 158, 11, fallbackTextColor.Alpha);
-        using var p = new SKPaint { Color = fallback, IsAntialias = true };
-        canvas.DrawRoundRect(destRect, 4, 4, p);
-        using var f = new SKFont(SKTypeface.Default, Math.Max(7f, destRect.Width * 0.55f));
-        using var t = new SKPaint { Color = SKColors.White.WithAlpha(fallbackTextColor.Alpha), IsAntialias = true };
+        using var badgePaint = new SKPaint { Color = fallback, IsAntialias = true };
+        canvas.DrawRoundRect(destRect, 4, 4, badgePaint);
+        using var letterFont = new SKFont(SKTypeface.Default, Math.Max(7f, destRect.Width * 0.55f));
+        using var letterPaint = new SKPaint { Color = SKColors.White.WithAlpha(fallbackTextColor.Alpha), IsAntialias = true };
         string letter = tag.Length > 0 ? tag.Substring(0, 1).ToUpperInvariant() : "?";
         // Shifting down by 35% of the font size roughly centres the capital letter vertically.
-        canvas.DrawText(letter, destRect.MidX, destRect.MidY + f.Size * 0.35f, SKTextAlign.Center, f, t);
+        canvas.DrawText(letter, destRect.MidX, destRect.MidY + letterFont.Size * 0.35f, SKTextAlign.Center, letterFont, letterPaint);
     }
 
     private static void DrawPictureInRect(SKCanvas canvas, SKPicture picture, SKRect dest, SKColor? tint, float opacity)
@@ -266,9 +265,9 @@ public sealed class InlineTextRenderer
         var currentLine = new List<LayoutAtom>();
         float currentWidth = 0f;
 
-        foreach (LayoutAtom wItem in flat)
+        foreach (LayoutAtom atom in flat)
         {
-            if (wItem is WordAtom n && n.Text == "\n")
+            if (atom is WordAtom lineBreak && lineBreak.Text == "\n")
             {
                 TrimTrailingSpaces(currentLine, ref currentWidth);
                 lines.Add(new LineLayout(currentLine, currentWidth));
@@ -279,22 +278,22 @@ public sealed class InlineTextRenderer
             // An atom wider than the box is still placed on an empty line, so that line overflows
             // and the fit check fails. A space that would overflow is dropped, not carried to the
             // next line.
-            if (currentLine.Count > 0 && currentWidth + wItem.Width > maxWidth)
+            if (currentLine.Count > 0 && currentWidth + atom.Width > maxWidth)
             {
-                if (wItem is not WordAtom ws || !ws.IsSpace)
+                if (atom is not WordAtom ws || !ws.IsSpace)
                 {
                     TrimTrailingSpaces(currentLine, ref currentWidth);
                     lines.Add(new LineLayout(currentLine, currentWidth));
-                    currentLine = new List<LayoutAtom> { wItem };
-                    currentWidth = wItem.Width;
+                    currentLine = new List<LayoutAtom> { atom };
+                    currentWidth = atom.Width;
                 }
             }
             else
             {
                 // Spaces at the start of a line are skipped, including after an explicit break.
-                if (currentLine.Count == 0 && wItem is WordAtom ws && ws.IsSpace) continue;
-                currentLine.Add(wItem);
-                currentWidth += wItem.Width;
+                if (currentLine.Count == 0 && atom is WordAtom ws && ws.IsSpace) continue;
+                currentLine.Add(atom);
+                currentWidth += atom.Width;
             }
         }
 

@@ -1,4 +1,3 @@
-using System;
 using SkiaSharp;
 
 namespace CardStudio.Rendering;
@@ -20,11 +19,11 @@ public static class PlaceholderArt
         var baseHue = random.Next(360);
         // Accent sits 150–209 degrees from the base hue.
         var accentHue = (baseHue + 150 + random.Next(60)) % 360;
-        var min = System.Math.Min(bounds.Width, bounds.Height);
+        var min = Math.Min(bounds.Width, bounds.Height);
 
         // Opacity is applied once to the whole composite, so overlapping shapes do not fade each
         // other twice. Restore at the end must pair with this SaveLayer.
-        using var layer = new SKPaint { Color = SKColors.White.WithAlpha((byte)(255 * System.Math.Clamp(opacity, 0, 1))) };
+        using var layer = new SKPaint { Color = SKColors.White.WithAlpha((byte)(255 * Math.Clamp(opacity, 0, 1))) };
         canvas.SaveLayer(bounds, layer);
 
         using (var backdrop = new SKPaint { IsAntialias = true })
@@ -98,7 +97,7 @@ public static class PlaceholderArt
         {
             IsAntialias = true,
             Style = SKPaintStyle.Stroke,
-            StrokeWidth = System.Math.Max(1.5f, min * 0.006f)
+            StrokeWidth = Math.Max(1.5f, min * 0.006f)
         })
         {
             for (var ringIndex = 1; ringIndex <= 3; ringIndex++)
@@ -158,7 +157,7 @@ public static class PlaceholderArt
             var center = new SKPoint(bounds.MidX, bounds.MidY);
             // 0.72 × the longer side exceeds the half-diagonal (at most 0.707×), so corners reach
             // the full darkening.
-            var radius = System.Math.Max(bounds.Width, bounds.Height) * 0.72f;
+            var radius = Math.Max(bounds.Width, bounds.Height) * 0.72f;
             haze.Shader = SKShader.CreateRadialGradient(
                 center,
                 radius,
