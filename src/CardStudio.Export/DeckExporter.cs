@@ -89,7 +89,7 @@ public sealed class DeckExporter
 
     private static ExportResult ExportPnpPdf(CardProject project, Blueprint blueprint, List<DatasetRow> rows, IReadOnlyDictionary<string, IconAsset> icons, ExportOptions options, string? watermark, IProgress<double>? progress, CancellationToken ct)
     {
-        // Front renders parallel
+        // Fronts, and backs when asked for, are rendered in parallel.
         var frontPngs = new byte[rows.Count][];
         var backPngs = options.IncludeDuplexBacks ? new byte[rows.Count][] : null;
         int completed = 0;
