@@ -1235,25 +1235,25 @@ public partial class MainWindowViewModel : ObservableObject, IDisposable
             // Layers without that property show the defaults, so switching to a text layer later
             // starts from sensible values.
             InspectorFontSize = value is DynamicTextLayer sized ? ToDecimal(sized.FontSize) : 34m;
-            InspectorBold = value is DynamicTextLayer b && b.Bold;
+            InspectorBold = value is DynamicTextLayer boldText && boldText.Bold;
             InspectorAlignIndex = value is DynamicTextLayer aligned ? (int)aligned.HorizontalAlign : 0;
             InspectorShowPlaceholder = value is not ImageLayer img || img.ShowPlaceholder;
-            InspectorColorHex = value is DynamicTextLayer onText ? onText.TextColorHex
+            InspectorColorHex = value is DynamicTextLayer coloredText ? coloredText.TextColorHex
                 : value is ShapeBadgeLayer badge ? badge.FillHex
                 : value is NineSliceFrameLayer frame ? frame.TintHex ?? "#FFFFFF"
-                : value is PipRepeaterLayer on ? on.TintHex ?? "#FACC15"
-                : value is ImageLayer onImage ? onImage.TintHex ?? "#FFFFFF"
+                : value is PipRepeaterLayer tintedPips ? tintedPips.TintHex ?? "#FACC15"
+                : value is ImageLayer tintedImage ? tintedImage.TintHex ?? "#FFFFFF"
                 : "#FFFFFF";
             InspectorSourceTemplate = value is ImageLayer art ? art.SourceTemplate
                 : value is BarcodeQrLayer qr ? qr.ValueTemplate
                 : string.Empty;
-            InspectorFrameStyle = value is NineSliceFrameLayer fl ? fl.FrameSource : null;
-            InspectorIconTag = value is PipRepeaterLayer pr ? pr.IconTag : null;
+            InspectorFrameStyle = value is NineSliceFrameLayer styledFrame ? styledFrame.FrameSource : null;
+            InspectorIconTag = value is PipRepeaterLayer iconPips ? iconPips.IconTag : null;
             InspectorOutlineHex = value is DynamicTextLayer outlined ? outlined.OutlineHex ?? string.Empty : string.Empty;
             // TintHex is checked first. Only a shape uses the FillHex key, so at most one of the
             // two is set.
-            InspectorBindColorColumn = value.DataBindings.TryGetValue("TintHex", out var bound) ? bound
-                : value.DataBindings.TryGetValue("FillHex", out var bound2) ? bound2 : string.Empty;
+            InspectorBindColorColumn = value.DataBindings.TryGetValue("TintHex", out var tintColumn) ? tintColumn
+                : value.DataBindings.TryGetValue("FillHex", out var fillColumn) ? fillColumn : string.Empty;
         }
         finally
         {

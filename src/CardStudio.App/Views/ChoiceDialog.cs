@@ -30,21 +30,21 @@ public sealed class ChoiceDialog : Window
             // Copy of the loop counter; the handlers run after the loop, when i already equals
             // buttons.Count.
             var index = i;
-            var b = new Button { Content = buttons[i] };
+            var button = new Button { Content = buttons[i] };
             // Tested before i == 0, so a lone button with lastIsCancel becomes the cancel, not the
             // default.
             if (lastIsCancel && i == buttons.Count - 1)
             {
-                b.Classes.Add("ghost");
-                b.IsCancel = true;
+                button.Classes.Add("ghost");
+                button.IsCancel = true;
             }
             else if (i == 0)
             {
-                b.Classes.Add("primary");
-                b.IsDefault = true;
+                button.Classes.Add("primary");
+                button.IsDefault = true;
             }
-            b.Click += (_, _) => { Choice = lastIsCancel && index == buttons.Count - 1 ? -1 : index; Close(); };
-            buttonsHost.Children.Add(b);
+            button.Click += (_, _) => { Choice = lastIsCancel && index == buttons.Count - 1 ? -1 : index; Close(); };
+            buttonsHost.Children.Add(button);
         }
 
         Content = new StackPanel

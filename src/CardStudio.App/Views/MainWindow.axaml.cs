@@ -163,7 +163,7 @@ public partial class MainWindow : Window
 
     private static bool IsInTextBox(object? source)
     {
-        for (var v = source as Avalonia.Visual; v != null; v = v.GetVisualParent())
+        for (var v = source as Visual; v != null; v = v.GetVisualParent())
             if (v is TextBox) return true;
         return false;
     }
@@ -171,7 +171,7 @@ public partial class MainWindow : Window
     /// <summary>
     /// Launch the guided setup, after offering to save any unsaved changes.
     /// </summary>
-    public async System.Threading.Tasks.Task ShowQuickStartAsync()
+    public async Task ShowQuickStartAsync()
     {
         if (!await ConfirmDiscardAsync()) return;
         var wizard = new QuickStartWindow();
@@ -179,7 +179,7 @@ public partial class MainWindow : Window
         if (wizard.Confirmed) Vm.QuickStart(wizard.TemplateIndex, wizard.Preset, wizard.CardList);
     }
 
-    private async System.Threading.Tasks.Task PasteCardsAsync()
+    private async Task PasteCardsAsync()
     {
         var text = Clipboard is { } clipboard ? await clipboard.TryGetTextAsync() : null;
         var mapping = Vm.ReadPastedCards(text);
@@ -301,7 +301,7 @@ public partial class MainWindow : Window
     /// must not hijack it).</summary>
     private static bool IsEditingText(object? source)
     {
-        for (var v = source as Avalonia.Visual; v != null; v = v.GetVisualParent())
+        for (var v = source as Visual; v != null; v = v.GetVisualParent())
             if (v is TextBox or DataGrid or ListBox or ComboBox or NumericUpDown or MenuItem or Avalonia.Controls.Primitives.Popup) return true;
         return false;
     }
@@ -327,7 +327,7 @@ public partial class MainWindow : Window
         });
     }
 
-    private async System.Threading.Tasks.Task<bool> ConfirmDiscardAsync()
+    private async Task<bool> ConfirmDiscardAsync()
     {
         if (!Vm.IsDirty) return true;
 
@@ -343,7 +343,7 @@ public partial class MainWindow : Window
         };
     }
 
-    private async System.Threading.Tasks.Task<bool> SaveAsync(bool saveAs)
+    private async Task<bool> SaveAsync(bool saveAs)
     {
         var path = Vm.CurrentFilePath;
         // A project that has never been saved always asks for a location.
@@ -372,7 +372,7 @@ public partial class MainWindow : Window
         }
     }
 
-    private async System.Threading.Tasks.Task OpenAsync()
+    private async Task OpenAsync()
     {
         if (!await ConfirmDiscardAsync()) return;
 

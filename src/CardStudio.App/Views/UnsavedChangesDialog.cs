@@ -4,7 +4,7 @@ using Avalonia.Layout;
 namespace CardStudio.App.Views;
 
 /// <summary>
-/// Three-way "leave this deck?" prompt (Issue 4): save, don't save, or cancel.
+/// Three-way "leave this deck?" prompt: save, don't save, or cancel.
 /// </summary>
 public sealed class UnsavedChangesDialog : Window
 {

@@ -10,7 +10,7 @@ using static CardStudio.Tests.Ui.TestApp;
 
 namespace CardStudio.Tests.Ui;
 
-/// <summary>J12: editing layers on the canvas with the pointer and the keyboard.</summary>
+/// <summary>Editing layers on the canvas with the pointer and the keyboard.</summary>
 public class CanvasJobTests
 {
     /// <summary>Where the card point (x, y) shows in the window.</summary>

@@ -12,7 +12,7 @@ using static CardStudio.Tests.Ui.TestApp;
 
 namespace CardStudio.Tests.Ui;
 
-/// <summary>Jobs J2–J11 of the main window: decks, files, data and art.</summary>
+/// <summary>The main window's decks, files, data and art.</summary>
 public class DeckJobTests
 {
     private static void WritePng(string path, SKColor color)

@@ -14,7 +14,7 @@ using static CardStudio.Tests.Ui.TestApp;
 
 namespace CardStudio.Tests.Ui;
 
-/// <summary>Jobs J13–J21 of the main window: layers, inspector, rules, undo, sizes, layouts, view, fit and icons.</summary>
+/// <summary>The main window's layers, inspector, rules, undo, sizes, layouts, view, fit and icons.</summary>
 public class LayoutJobTests
 {
     /// <summary>The preview as a Skia bitmap, to read its pixels.</summary>

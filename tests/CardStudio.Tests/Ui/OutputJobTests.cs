@@ -11,7 +11,7 @@ using static CardStudio.Tests.Ui.TestApp;
 
 namespace CardStudio.Tests.Ui;
 
-/// <summary>Jobs J22–J26: exports, the licence window, generated art, the samples' rendering and the crash log.</summary>
+/// <summary>Exports, the licence window, generated art, the samples' rendering and the crash log.</summary>
 public class OutputJobTests
 {
     [AvaloniaFact]
