@@ -193,10 +193,10 @@ public partial class MainWindow : Window
         // With an empty deck there is nothing to replace, so the rows are added without asking.
         if (Vm.Rows.Count > 0)
         {
-            var overlapping = mapping.Rows.Count == 1 ? "1 card" : $"{mapping.Rows.Count} cards";
+            var pasted = mapping.Rows.Count == 1 ? "1 card" : $"{mapping.Rows.Count} cards";
             var existing = Vm.Rows.Count == 1 ? "the 1 card" : $"the {Vm.Rows.Count} cards";
             var dialog = new ChoiceDialog(
-                "Paste " + overlapping,
+                "Paste " + pasted,
                 "Add them after " + existing + " already in the deck, or replace those cards? Either way, Ctrl+Z undoes it.",
                 new[] { "Add to the deck", "Replace " + existing, "Cancel" },
                 true);
@@ -229,7 +229,7 @@ public partial class MainWindow : Window
 
     private void OnDragOver(object? sender, DragEventArgs e)
     {
-        var hasFiles = e.DataTransfer.Contains(global::Avalonia.Input.DataFormat.File);
+        var hasFiles = e.DataTransfer.Contains(DataFormat.File);
         e.DragEffects = hasFiles ? DragDropEffects.Copy : DragDropEffects.None;
         DropOverlay.IsVisible = hasFiles;
         e.Handled = true;
